@@ -8,6 +8,7 @@ using System.Text;
 using System.ServiceModel;
 using System.Web;
 using System.Globalization;
+using EncDec;
 
 namespace VerbaPadService
 {
@@ -788,7 +789,7 @@ namespace VerbaPadService
         }
 
         /// <summary>
-        /// Changes the quantity of one open line and recalculates it. Quant is added to the current
+        /// Changes the quantity and the observation of one open line and recalculates it. Quant is added to the current
         /// quantity when Incrementa is true and subtracted otherwise. Three connections are opened
         /// because the stock read and the update use separate connections. Replies start with
         /// "exp_" on failure; on success they are quantity;price;total;obs;identifier;.
@@ -912,6 +913,7 @@ namespace VerbaPadService
                 // CalculaValoresLinha takes price decimals and then general decimals; here they
                 // are passed in that order as CasaDecPreco, CasaDec.
                 ValoresDaLinha vlin1 = CalculaValoresLinha(conn, vlin[0], CasaDecPreco, CasaDec);
+                vlin1.ObsLinha = Obs;
 
                 //Ver se existe existencia
                 try

@@ -872,7 +872,7 @@ public partial class VerbaPad_ToSQLServer {
         return string.Format("exp_Não pode Encerrar Documentos com Total Igual a Zero!");
       }
 
-      if (!CheckMudaIva(cmdUpd, Data, TipoMov, Numero, Cliente, Utilizador, sbNReg.ToString())) {
+      if (!CheckMudaIva(cmdUpd, Data, TipoMov, Numero, Cliente, Utilizador, sbNReg.ToString(), false)) {
         uspTransaccao.Rollback();
         uspCon.Close(); uspCon.Dispose();
         con.Close(); con.Dispose();
