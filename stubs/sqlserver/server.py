@@ -10,7 +10,7 @@ Protocol facts: /work/shared/tds-notes.md.
 
 Prints "PORT <n>" as its first stdout line, then serves until SIGTERM/SIGINT.
 """
-import argparse, datetime, os, uuid, re, signal, socket, socketserver, sqlite3, struct, sys, threading
+import argparse, datetime, os, re, signal, socket, socketserver, sqlite3, struct, sys, threading, uuid
 
 COLLATION = bytes.fromhex('0904d00034')  # Latin1_General_CI_AS, code page 1252
 PKT = 8000
@@ -42,6 +42,7 @@ def sql_len(x):
 class Database:
     def __init__(self, path):
         self.conn = sqlite3.connect(path, check_same_thread=False, isolation_level=None)
+        self.conn.execute('PRAGMA synchronous=OFF')
         self.conn.create_collation('SQLCI', sqlci)
         self.conn.create_function('charindex', -1, charindex)
         self.conn.create_function('getdate', 0, getdate)
@@ -256,6 +257,15 @@ def call(name, *args):
 TEXT_TYPES = {'VARCHAR', 'NVARCHAR', 'CHAR', 'NCHAR', 'TEXT', 'NTEXT'}
 
 
+HINTS = {'NOLOCK', 'ROWLOCK', 'UPDLOCK', 'HOLDLOCK', 'READPAST', 'TABLOCK', 'TABLOCKX', 'XLOCK',
+         'PAGLOCK', 'READUNCOMMITTED', 'READCOMMITTED', 'SERIALIZABLE', 'NOWAIT'}
+
+
+def _is_hint(g):
+    return isinstance(g, list) and len(g) > 2 and \
+        all(is_tok(y, ',') or isinstance(y, Tok) and y.up in HINTS for y in g[1:-1])
+
+
 def tx_expr(seq, collate=True):
     """Translate one token sequence (a level of the tree), recursing into groups."""
     out = []
@@ -264,9 +274,10 @@ def tx_expr(seq, collate=True):
         x = seq[i]
         nxt = seq[i + 1] if i + 1 < len(seq) else None
         if isinstance(x, list):
-            out.append([x[0]] + tx_expr(x[1:-1], collate) + [x[-1]])
-        elif x.up == 'WITH' and isinstance(nxt, list) and any(is_tok(y, 'NOLOCK') for y in nxt):
-            i += 2
+            if not _is_hint(x):
+                out.append([x[0]] + tx_expr(x[1:-1], collate) + [x[-1]])
+        elif x.up == 'WITH' and _is_hint(nxt):
+            i += 2                         # table hints: With (NoLock) ...
             continue
         elif isinstance(nxt, list) and x.kind == 'id' and x.up in FUNCS and \
                 not (out and is_tok(out[-1], '.')):
@@ -283,6 +294,7 @@ def tx_expr(seq, collate=True):
             elif u.startswith('@@'):
                 out.append(T('NULL', 'id'))
             else:
+                CTX.names[x.text[1:].lower()] = x.text
                 out.append(Tok('var', x.text.lower()))
                 if collate:
                     out += [T('COLLATE', 'id'), T('SQLCI', 'id')]
@@ -318,7 +330,7 @@ FUNCS = {
 }
 
 
-CTX = threading.local()     # CTX.textvars: names of parameters sent as strings
+CTX = threading.local()     # textvars: parameters sent as strings; names: original spellings
 
 
 def _is_texty(x):
@@ -551,6 +563,7 @@ GO_RE = re.compile(r'^[ \t]*GO[ \t]*(?:\d+)?[ \t]*\r?$', re.M | re.I)
 def parse_batch(sql, params=None):
     """Split T-SQL text into translated statements: [(kind, sqlite_sql), ...]."""
     CTX.textvars = {k for k, v in (params or {}).items() if isinstance(v, str)}
+    CTX.names = {}
     out = []
     for part in GO_RE.split(sql):
         for st in split_statements(tokenize(part)):
@@ -946,7 +959,7 @@ class Session(socketserver.BaseRequestHandler):
             if name is None:
                 continue
             if name not in params:
-                raise SqlError('Must declare the scalar variable "@%s".' % name, 137)
+                raise SqlError('Must declare the scalar variable "%s".' % CTX.names.get(name, name), 137)
             used[name] = params[name]
         cur = db.conn.cursor()
         cur.execute(s, used)
