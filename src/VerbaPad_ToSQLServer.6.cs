@@ -379,7 +379,7 @@ namespace VerbaPadService
                         string var_Identifica = Guid.NewGuid().ToString();
                         int var_NumRegisto = MeteNoMovPro(cmd4, dr3["Codigo"].ToString(), dr3["Descricao"].ToString(), TipoMov, "", Ano, DataDoc,
                             MainMod.drdouble(dr3["preco"]), MainMod.drdouble(dr3["QuantNormal"]), dr3["IvaTabela"].ToString(), MainMod.drdouble(dr3["IvaTaxa"]),
-                            MainMod.drdouble(dr3["ValorIva"]), MainMod.drdouble(dr3["DescontoPer1"]), MainMod.drdouble(dr3["DescontoPer2"]), MainMod.drdouble(dr3["DescontoPer2"]),
+                            MainMod.drdouble(dr3["ValorIva"]), MainMod.drdouble(dr3["DescontoPer1"]), MainMod.drdouble(dr3["DescontoPer2"]), MainMod.drdouble(dr3["DescontoPer3"]),
                             MainMod.drdouble(dr3["DescontoPerGeral"]), MainMod.drdouble(dr3["ValDescontoGeral"]), MainMod.drdouble(dr3["ValDesconto1"]), MainMod.drdouble(dr3["ValDesconto2"]),
                             MainMod.drdouble(dr3["ValDesconto3"]), MainMod.drdouble(dr3["TotalDesconto"]), MainMod.drdouble(dr3["ValDespesa"]), MainMod.drdouble(dr3["DespesaPer"]),
                             dr3["PVPAplicado"].ToString(), MainMod.drdouble(dr3["PrecoAplicado"]), MainMod.drdouble(dr3["PMCusto"]), MainMod.drdouble(dr3["UPCompra"]),
@@ -429,9 +429,9 @@ namespace VerbaPadService
                 //For the negative values
                 if (!MainMod.VerLancamentosNegDoc(cnn2, TipoMov, "", "C", CliFecha, true, ref ExcepCode))
                 {
+                    trans.Rollback();
                     cnn2.Close(); cnn2.Dispose();
                     cnn.Close(); cnn.Dispose();
-                    trans.Rollback();
                     return "exp_" + ExcepCode;
                 }
 

@@ -8,7 +8,18 @@ Protocol facts: /work/shared/tds-notes.md.
 
   python3 stubs/sqlserver/server.py --host 127.0.0.1 --port 0 --data DIR [--load DBNAME FILE ...]
 
-Prints "PORT <n>" as its first stdout line, then serves until SIGTERM/SIGINT.
+Prints "PORT <n>" as its first stdout line, then serves until SIGTERM/SIGINT.  --port 0 picks a
+free port; --load runs T-SQL scripts (GO-separated) into DBNAME before serving.
+
+Model: all sessions on one database share one autocommit SQLite connection, so reads see other
+sessions' uncommitted writes (like With (NoLock)).  Only one session at a time owns a transaction;
+another session's BEGIN waits up to 30 s.  Statements of other sessions run on the shared connection
+even while a transaction is open (they are rolled back with it).  Text compares case-insensitively
+and ignores trailing spaces (collation SQLCI on character columns, literals and parameters).
+Result column types come from the values: integers -> bigint, numbers -> float, bytes ->
+varbinary(max), 'YYYY-MM-DD HH:MM:SS.fff' text -> datetime, anything else -> nvarchar.
+Limits: '+' becomes '||' only next to a string literal/parameter, Convert(varchar..) or another
+'||'; no stored procedures, IF (except IF ... DROP), DECLARE, temp tables or output parameters.
 """
 import argparse, datetime, os, re, signal, socket, socketserver, sqlite3, struct, sys, threading, uuid
 
@@ -16,9 +27,7 @@ COLLATION = bytes.fromhex('0904d00034')  # Latin1_General_CI_AS, code page 1252
 PKT = 8000
 TX_WAIT = 30.0
 
-# ----------------------------------------------------------------------------------------------
-# SQLite side: one shared connection per database
-# ----------------------------------------------------------------------------------------------
+# === SQLite side: one shared connection per database ===
 
 def _ci(s):
     return s.rstrip().lower()
@@ -81,11 +90,14 @@ DB_LOCK = threading.Lock()
 DATA_DIR = '.'
 
 def get_db(name):
-    name = re.sub(r'[^A-Za-z0-9_.-]', '_', name or 'master').lower() or 'master'
+    """Database names are case-insensitive; the file keeps the spelling that created it."""
+    name = re.sub(r'[^A-Za-z0-9_.-]', '_', name or 'master') or 'master'
     with DB_LOCK:
-        if name not in DATABASES:
-            DATABASES[name] = Database(os.path.join(DATA_DIR, name + '.db'))
-        return DATABASES[name]
+        if name.lower() not in DATABASES:
+            files = [f for f in os.listdir(DATA_DIR) if f.lower() == name.lower() + '.db']
+            path = os.path.join(DATA_DIR, files[0] if files else name + '.db')
+            DATABASES[name.lower()] = Database(path)
+        return DATABASES[name.lower()]
 
 
 class SqlError(Exception):
@@ -93,9 +105,7 @@ class SqlError(Exception):
         super().__init__(msg)
         self.number = number
 
-# ----------------------------------------------------------------------------------------------
-# T-SQL -> SQLite translation
-# ----------------------------------------------------------------------------------------------
+# === T-SQL -> SQLite translation ===
 
 TOKEN_RE = re.compile(r"""
    (?P<ws>\s+)
@@ -570,9 +580,7 @@ def parse_batch(sql, params=None):
             out.append(translate(st))
     return out
 
-# ----------------------------------------------------------------------------------------------
-# TDS encoding helpers
-# ----------------------------------------------------------------------------------------------
+# === TDS encoding helpers ===
 
 def b_varchar(s):
     b = s.encode('utf-16-le')
@@ -655,9 +663,7 @@ def result_set(desc, rows):
                     out += struct.pack('<H', len(b)) + b
     return bytes(out)
 
-# ----------------------------------------------------------------------------------------------
-# TDS decoding of RPC parameters
-# ----------------------------------------------------------------------------------------------
+# === TDS decoding of RPC parameters ===
 
 class Reader:
     def __init__(self, data, pos=0):
@@ -772,9 +778,7 @@ def read_param(r):
     raise SqlError('Unsupported parameter type 0x%02x' % t)
 
 
-# ----------------------------------------------------------------------------------------------
-# Sessions
-# ----------------------------------------------------------------------------------------------
+# === Sessions ===
 
 VAR_RE = re.compile(r"'(?:[^']|'')*'|\"[^\"]*\"|@(\w+)")
 
@@ -986,9 +990,7 @@ def sqlite_error(e):
         return 'Cannot insert the value NULL into column (%s).' % msg, 515
     return msg, 50000
 
-# ----------------------------------------------------------------------------------------------
-# main
-# ----------------------------------------------------------------------------------------------
+# === main ===
 
 class Server(socketserver.ThreadingTCPServer):
     allow_reuse_address = True
