@@ -221,7 +221,7 @@ namespace VerbaPadService
         /// <summary>
         /// Copies the MovCliente documents matching the filters into the SQLite MovCliente table.
         /// It returns "" on success. On failure it returns "exp_MovCliente " plus the message,
-        /// after closing and disposing both connections, so the caller must not reuse them.
+        /// after closing both connections, so the caller must not reuse them.
         /// </summary>
         private string CopiaMovCliente(SqlConnection connSQL, SQLiteConnection connSQLite, string Cliente, string Tipo, string Numero, string Data)
         {
@@ -362,8 +362,8 @@ namespace VerbaPadService
             sqlInsert.Append("@Contribuinte, @Tipo, @TipoDesc, ");
             sqlInsert.Append("@Data, @Tipo, @Numero, @Vendedor, ");
             sqlInsert.Append("@VendedorDesc, ");
-            sqlInsert.Append("@Tabiva1, @Tabiva2, @Tabiva3, @Tabiva4, ");
-            sqlInsert.Append("@Tabiva1MotivoIse, @Tabiva2MotivoIse, @Tabiva3MotivoIse, @Tabiva4MotivoIse, ");
+            sqlInsert.Append("@TabIva1, @TabIva2, @TabIva3, @TabIva4, ");
+            sqlInsert.Append("@TabIva1MotivoIse, @TabIva2MotivoIse, @TabIva3MotivoIse, @TabIva4MotivoIse, ");
             sqlInsert.Append("@TaxIva1, @TaxIva2, @TaxIva3, @TaxIva4, ");
             sqlInsert.Append("@Valor1, @Valor2, @Valor3, @Valor4, ");
             sqlInsert.Append("@ValIva1, @ValIva2, @ValIva3, @ValIva4, ");
@@ -437,7 +437,6 @@ namespace VerbaPadService
             {
                 cmdSQLite.Dispose();
                 connSQLite.Close();
-                connSQLite.Dispose();
                 cmdSQL.Dispose();
                 connSQL.Close();
                 connSQL.Dispose();

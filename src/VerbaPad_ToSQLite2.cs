@@ -14,8 +14,8 @@ namespace VerbaPadService
     {
         /// <summary>
         /// Copies the MovProduto lines matching the filters into the SQLite MovProduto table.
-        /// Returns "" on success; on failure "exp_MovProduto " plus the message, after closing and
-        /// disposing both connections.
+        /// Returns "" on success; on failure "exp_MovProduto " plus the message, after closing both
+        /// connections.
         /// </summary>
         private string CopiaMovProduto(SqlConnection connSQL, SQLiteConnection connSQLite, string Cliente, string Fechado, string Tipo, string Numero, string Data)
         {
@@ -65,7 +65,6 @@ namespace VerbaPadService
             {
                 cmdSQLite.Dispose();
                 connSQLite.Close();
-                connSQLite.Dispose();
                 cmdSQL.Dispose();
                 connSQL.Close();
                 connSQL.Dispose();
@@ -124,7 +123,6 @@ namespace VerbaPadService
             {
                 cmdSQLite.Dispose();
                 connSQLite.Close();
-                connSQLite.Dispose();
                 cmdSQL.Dispose();
                 connSQL.Close();
                 connSQL.Dispose();
@@ -164,7 +162,6 @@ namespace VerbaPadService
             {
                 cmdSQLite.Dispose();
                 connSQLite.Close();
-                connSQLite.Dispose();
                 cmdSQL.Dispose();
                 connSQL.Close();
                 connSQL.Dispose();
