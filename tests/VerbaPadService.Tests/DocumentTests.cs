@@ -145,6 +145,27 @@ INSERT INTO ProdutosImpostos (Produto, Codigo, Factor1, Factor3) VALUES ('CAFE',
     }
 
     [Fact]
+    public void Rounding_follows_the_customers_line_mode_for_lines_and_general_mode_for_totals()
+    {
+        Db db = new Db(Dados + "INSERT INTO Produtos (Codigo, Descricao, PV1, IvaTabVenda) VALUES ('REB', 'Rebucado', 0.07, '2')\n"
+            + "UPDATE Clientes SET ArreIvaLin=2, ArreIvaGeral=1, FormulaIva=1 WHERE Codigo='M1'");
+        Linha(db, "REB", "1");
+        Assert.Equal(0.01, db.Valor("SELECT ValorIva FROM MovProduto WHERE Codigo='REB'"));
+        Assert.Equal("FT;1;" + Hoje, Fecha(db, "FT"));
+        Assert.Equal(new[] { "0.07|0.02|0.09" }, db.Linhas("SELECT Valor, Iva, TotalDoc FROM MovCliente"));
+    }
+
+    [Fact]
+    public void A_simplified_invoice_is_limited_to_100_for_a_VAT_liable_buyer_and_1000_otherwise()
+    {
+        Db db = ComLinhas();
+        Linha(db, "CAFE", "90");
+        Assert.StartsWith("exp_Fatura simplificada FS", Fecha(db, "FS", sujeitoPassivo: "1"));
+        Assert.Equal("FS;1;" + Hoje, Fecha(db, "FS", sujeitoPassivo: "0"));
+        Assert.Equal(0L, db.Valor("SELECT SujeitoPassivo FROM MovCliente"));
+    }
+
+    [Fact]
     public void The_transport_guide_copies_the_lines_and_keeps_their_discounts()
     {
         Db db = ComLinhas();
@@ -168,7 +189,6 @@ INSERT INTO Produtos (Codigo, Descricao, PV1, IvaTabVenda) VALUES ('ISENTO', 'Is
         Assert.StartsWith("exp_Contribuinte não definido", Fecha(db, "FT", "", "C2"));
         Assert.StartsWith("exp_Documentos sem classificação", Fecha(db, "NC"));
         Assert.Equal("exp_Sujeito Passivo de IVA não definido;", Fecha(db, "FS", sujeitoPassivo: "-1"));
-        Assert.StartsWith("exp_Fatura simplificada FS", Fecha(db, "FS", sujeitoPassivo: "1"));
         Assert.Equal("exp_Sujeito Passivo de IVA não definido;", Fecha2(db, "FS", "N2:2;N3:1;N4:90;", "-1"));
         Assert.StartsWith("exp_Fatura simplificada FS", Fecha2(db, "FS", "N2:2;N3:1;N4:90;", "1"));
         db.Executa("INSERT INTO TabIva_Alteracoes (CodigoIVA, DataExecucao, JaExecutado) VALUES ('1', '" + Hoje + "', 0)");
