@@ -63,12 +63,7 @@ namespace VerbaPadService
             }
             catch (Exception ex)
             {
-                cmdSQLite.Dispose();
-                connSQLite.Close();
-                cmdSQL.Dispose();
-                connSQL.Close();
-                connSQL.Dispose();
-                return "exp_" + "MovProduto" + " " + ex.Message;
+                return FalhaCopia(cmdSQL, cmdSQLite, "MovProduto", ex);
             }
             cmdSQLite.Dispose();
             cmdSQL.Dispose();
@@ -121,12 +116,7 @@ namespace VerbaPadService
             }
             catch (Exception ex)
             {
-                cmdSQLite.Dispose();
-                connSQLite.Close();
-                cmdSQL.Dispose();
-                connSQL.Close();
-                connSQL.Dispose();
-                return "exp_" + Tabela + " " + ex.Message;
+                return FalhaCopia(cmdSQL, cmdSQLite, Tabela, ex);
             }
             cmdSQLite.Dispose();
             cmdSQL.Dispose();
@@ -160,16 +150,25 @@ namespace VerbaPadService
             }
             catch (Exception ex)
             {
-                cmdSQLite.Dispose();
-                connSQLite.Close();
-                cmdSQL.Dispose();
-                connSQL.Close();
-                connSQL.Dispose();
-                return "exp_" + "Printers" + " " + ex.Message;
+                return FalhaCopia(cmdSQL, cmdSQLite, "Printers", ex);
             }
             cmdSQLite.Dispose();
             cmdSQL.Dispose();
             return "";
+        }
+
+        /// <summary>
+        /// A copy's failure: releases the commands, closes both connections (the SQL Server one is
+        /// also disposed) and gives "exp_&lt;table&gt; message".
+        /// </summary>
+        private static string FalhaCopia(SqlCommand cmdSQL, SQLiteCommand cmdSQLite, string tabela, Exception ex)
+        {
+            cmdSQLite.Connection.Close();
+            cmdSQLite.Dispose();
+            cmdSQL.Connection.Close();
+            cmdSQL.Connection.Dispose();
+            cmdSQL.Dispose();
+            return "exp_" + tabela + " " + ex.Message;
         }
 
         /// <summary>
