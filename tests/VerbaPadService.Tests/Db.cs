@@ -79,10 +79,20 @@ INSERT INTO MovProduto (Codigo, Descricao, QuantNormal, AfectaStk, EntradaSaida,
     /// </summary>
     public List<string> Linhas(string sql)
     {
-        List<string> linhas = new List<string>();
         using (SqlConnection conn = Abre())
-        using (SqlCommand cmd = new SqlCommand(sql, conn))
-        using (SqlDataReader dr = cmd.ExecuteReader())
+        {
+            return Linhas(new SqlCommand(sql, conn));
+        }
+    }
+
+    /// <summary>
+    /// The rows a command reads, each as "value|value|...".
+    /// </summary>
+    public static List<string> Linhas(System.Data.IDbCommand cmd)
+    {
+        List<string> linhas = new List<string>();
+        using (cmd)
+        using (System.Data.IDataReader dr = cmd.ExecuteReader())
         {
             while (dr.Read())
             {

@@ -16,25 +16,10 @@ public class SQLiteFileTests
 {
     private static List<string> Linhas(string ficheiro, string sql)
     {
-        List<string> linhas = new List<string>();
-        using (SQLiteConnection conn = new SQLiteConnection("Data Source=" + ficheiro + ";"))
+        using (SQLiteConnection conn = Abre(ficheiro))
         {
-            conn.Open();
-            using (SQLiteCommand cmd = new SQLiteCommand(sql, conn))
-            using (SQLiteDataReader dr = cmd.ExecuteReader())
-            {
-                while (dr.Read())
-                {
-                    string[] valores = new string[dr.FieldCount];
-                    for (int i = 0; i < dr.FieldCount; i++)
-                    {
-                        valores[i] = Convert.ToString(dr[i], System.Globalization.CultureInfo.InvariantCulture);
-                    }
-                    linhas.Add(string.Join("|", valores));
-                }
-            }
+            return Db.Linhas(new SQLiteCommand(sql, conn));
         }
-        return linhas;
     }
 
     private static string[] FicheirosDb3()
