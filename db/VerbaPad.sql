@@ -1,5 +1,4 @@
 -- VerbaPad database schema (SQL Server): tables and views used by VerbaPadService.
--- Source: /work/shared/schema-needs.md plus the extra members listed in the schema brief.
 
 CREATE TABLE Actualiza (
   Versao varchar(50) NULL DEFAULT ''

@@ -4,7 +4,6 @@
 Speaks the subset of TDS 7.4 that System.Data.SqlClient (Mono 6.8) uses over plain TCP (no TLS):
 PRELOGIN, LOGIN7, SQL batches, RPC sp_executesql and transaction-manager requests.  The T-SQL
 statements are translated to SQLite and run on one SQLite file per database (DIR/<name>.db).
-Protocol facts: /work/shared/tds-notes.md.
 
   python3 stubs/sqlserver/server.py --host 127.0.0.1 --port 0 --data DIR [--load DBNAME FILE ...]
 

@@ -7,7 +7,6 @@ http://tempuri.org/. Answers:
   GetDVersions(aplicacao, versaoBD) -> string[]  versions of `aplicacao` whose
                                        required database version <= versaoBD
   VerAplic(aplicacao, versao)       -> string    download address, "" if unknown
-  ListaAplicacoes()                 -> string[]  package names
 Anything else gets a SOAP Fault (HTTP 500).
 
 Data: CSV with header application,version,db_version,url (default:
@@ -57,18 +56,9 @@ def ver_aplic(aplicacao="", versao=""):
     return ""
 
 
-def lista_aplicacoes():
-    names = []
-    for p in PACKAGES:
-        if p["application"] not in names:
-            names.append(p["application"])
-    return names
-
-
 METHODS = {
     "GetDVersions": (get_dversions, ("aplicacao", "versaoBD")),
     "VerAplic": (ver_aplic, ("aplicacao", "versao")),
-    "ListaAplicacoes": (lista_aplicacoes, ()),
 }
 
 

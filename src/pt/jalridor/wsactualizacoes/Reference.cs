@@ -43,13 +43,6 @@ namespace VerbaPadService.pt.jalridor.wsactualizacoes {
         }
         
         /// <remarks/>
-        [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://tempuri.org/ListaAplicacoes", RequestNamespace="http://tempuri.org/", ResponseNamespace="http://tempuri.org/", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
-        public string[] ListaAplicacoes() {
-            object[] results = this.Invoke("ListaAplicacoes", new object[0]);
-            return ((string[])(results[0]));
-        }
-        
-        /// <remarks/>
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://tempuri.org/GetDVersions", RequestNamespace="http://tempuri.org/", ResponseNamespace="http://tempuri.org/", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
         public string[] GetDVersions(string aplicacao, string versaoBD) {
             object[] results = this.Invoke("GetDVersions", new object[] {
