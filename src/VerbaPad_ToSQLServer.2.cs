@@ -40,10 +40,10 @@ namespace VerbaPadService
             cmd.Parameters.Add("@Caixa", System.Data.SqlDbType.VarChar, 2).Value = sCaixa;
             cmd.Parameters.Add("@Tipo", System.Data.SqlDbType.VarChar, 3).Value = Tipo;
             cmd.Parameters.Add("@Numero", System.Data.SqlDbType.VarChar, 8).Value = Numero;
-            // Data and Ano come from DataSys, not from the Ano argument. The movement year is
-            // therefore the system date's year even when the document year differs.
+            // Data comes from DataSys; Ano is the document's year, so the movement matches its
+            // document.
             cmd.Parameters.Add("@Data", System.Data.SqlDbType.VarChar, 10).Value = DataSys.ToString("yyyy-MM-dd");
-            cmd.Parameters.Add("@Ano", System.Data.SqlDbType.VarChar, 4).Value = DataSys.ToString("yyyy");
+            cmd.Parameters.Add("@Ano", System.Data.SqlDbType.VarChar, 4).Value = Ano;
             cmd.Parameters.Add("@Afecta", System.Data.SqlDbType.VarChar, 2).Value = AfectaCaixa;
             cmd.Parameters.Add("@PagaComo", System.Data.SqlDbType.VarChar, 1).Value = PagaComo;
             cmd.Parameters.Add("@Valor1", System.Data.SqlDbType.Money).Value = 0;
@@ -115,7 +115,7 @@ namespace VerbaPadService
             cmd.Parameters.Add("@Numero", System.Data.SqlDbType.VarChar, 8).Value = Numero;
             cmd.Parameters.Add("@Ano", System.Data.SqlDbType.VarChar, 4).Value = Ano;
 
-            cmd.CommandText = "Select * from ImpostosMovProduto With (NoLock) Where Processa='S' and Tipo=@Tipo and Numero=@Numero and Ano=@Ano";
+            cmd.CommandText = "Select * from ImpostosMovProduto With (NoLock) Where Processa='S' and Tipo=@Tipo and Numero=@Numero and Ano=@Ano Order By CodigoImposto";
 
             // These arrays are fixed at 20 tax codes by 4 VAT tables and are cleared to ""/0 so
             // the empty checks below work.
@@ -158,9 +158,8 @@ namespace VerbaPadService
                 }
 
                 // Consecutive rows with the same tax code (compared ignoring case) accumulate into
-                // one slot. A new slot opens only when the code changes, so the grouping depends
-                // on the rows arriving grouped by code. The query has no ORDER BY, so if one code
-                // appears in two separate runs, it gets two slots and two inserted rows.
+                // one slot. A new slot opens only when the code changes; the query orders the rows
+                // by code so that each code arrives in one run.
                 if (ImpostoProduto[iCnt].ToUpper() != dr["CodigoImposto"].ToString().ToUpper())
                 {
                     // The first row fills slot 0 without advancing the index, because that slot is

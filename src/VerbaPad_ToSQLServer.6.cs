@@ -51,7 +51,8 @@ namespace VerbaPadService
             }
             catch (Exception excp)
             {
-                return "exp_" + strRet;
+                cnn.Close(); cnn.Dispose(); cnn2.Close(); cnn2.Dispose();
+                return "exp_" + excp.Message;
             }
 
             bool naoFactura = false;
@@ -69,11 +70,13 @@ namespace VerbaPadService
             // classification check.
             if (!MainMod.ValidaTipoClassifica(cnn, TipoMov, MainMod.GetServerData(cnn2, false).Substring(0, 4), ref ExcepCode, ref ExcepValue))
             {
+                cnn.Close(); cnn.Dispose();
                 cnn2.Close(); cnn2.Dispose();
                 return "exp_" + ExcepCode;
             }
             else if (ExcepValue.Equals("") || ExcepValue.Equals("@@@"))
             {
+                cnn.Close(); cnn.Dispose();
                 cnn2.Close(); cnn2.Dispose();
                 return "exp_Documentos sem classificação para SAF-T PT não podem ser encerrados pelo Verb@ Pad.\r\nEncerre o documento no Verb@.";
             }
@@ -350,8 +353,8 @@ namespace VerbaPadService
                 #endregion
 
                 // A transport-guide type copies each open line as a new MovProduto record of
-                // TipoMov and leaves the source lines as they are. Any other type re-types the
-                // existing open lines in place and moves them to CliFecha.
+                // TipoMov under CliFecha and leaves the source lines as they are. Any other type
+                // re-types the existing open lines in place and moves them to CliFecha.
                 if (flgEnviaParaGuiaTransporte)
                 {
                     //Grava na tabela de movprodutos e na de impostosmovprodutos
@@ -365,7 +368,7 @@ namespace VerbaPadService
                     vsql4.AppendLine("Select MovProduto.*, IsNull(MovProdutoOutrosDados.SAFT_SerialNumber, '') as SAFT_SerialNumber, IsNull(MovProdutoOutrosDados.SAFT_ArcNo,'') as SAFT_ArcNo ");
                     vsql4.AppendLine("from MovProduto ");
                     vsql4.AppendLine("Left Outer Join MovProdutoOutrosDados on MovProdutoOutrosDados.IdentificaMP = MovProduto.Identifica ");
-                    vsql4.AppendLine("Where MovProduto.Fechado='N' and MovProduto.AfectaCli='S+' and MovProduto.CliFor='C' ");
+                    vsql4.AppendLine("Where MovProduto.Fechado='N' and MovProduto.CliFor='C' ");
                     vsql4.AppendLine("and MovProduto.Terceiro=@Cliente ");
                     if (ListaNumRegFechar.Trim().Length > 0)
                         vsql4.AppendLine("and CharIndex('N' + Convert(varchar(15), MovProduto.NumRegisto) + ';', @ListaNumReg) > 0 ");
@@ -383,7 +386,7 @@ namespace VerbaPadService
                             MainMod.drdouble(dr3["DescontoPerGeral"]), MainMod.drdouble(dr3["ValDescontoGeral"]), MainMod.drdouble(dr3["ValDesconto1"]), MainMod.drdouble(dr3["ValDesconto2"]),
                             MainMod.drdouble(dr3["ValDesconto3"]), MainMod.drdouble(dr3["TotalDesconto"]), MainMod.drdouble(dr3["ValDespesa"]), MainMod.drdouble(dr3["DespesaPer"]),
                             dr3["PVPAplicado"].ToString(), MainMod.drdouble(dr3["PrecoAplicado"]), MainMod.drdouble(dr3["PMCusto"]), MainMod.drdouble(dr3["UPCompra"]),
-                            MainMod.drdouble(dr3["UPCusto"]), MainMod.drdouble(dr3["Portes"]), dr3["Terceiro"].ToString(), dr3["CliFor"].ToString(), dr3["Unidade"].ToString(), dr3["Vendedor"].ToString(),
+                            MainMod.drdouble(dr3["UPCusto"]), MainMod.drdouble(dr3["Portes"]), CliFecha, dr3["CliFor"].ToString(), dr3["Unidade"].ToString(), dr3["Vendedor"].ToString(),
                             afectaCli, "", afectaStock, afectaCaixa, modulo, dr3["TipoGuia"].ToString(), dr3["NumGuia"].ToString(), dr3["DataGuia"].ToString(), dr3["ObsLinha"].ToString(),
                             dr3["Fechado"].ToString(), dr3["ProdDiversos"].ToString(), dr3["Localizacao"].ToString(), dr3["Cambio"].ToString(), MainMod.drdouble(dr3["ValCambio"]),
                             MainMod.drint(dr3["Sinal"]), Utilizador, datae, dr3["NumOrdemGuias"].ToString(), MainMod.drdouble(dr3["QtyBase"]),
@@ -622,7 +625,7 @@ namespace VerbaPadService
                     v_Tot.Add(new MainMod.TotaisIva());
 
                 //Verifica se existem linhas nos movimentos entretanto alteradas no IVA e não realiza o documento
-                if (!CheckMudaIva(cmd5, DataDoc, TipoMov, Numero, Cliente, Utilizador, ListaNumRegFechar, false))
+                if (!CheckMudaIva(cmd5, DataDoc, TipoMov, Numero, CliFecha, Utilizador, ListaNumRegFechar, false))
                 {
                     trans.Rollback();
                     cmd5.Dispose();

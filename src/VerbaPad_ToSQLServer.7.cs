@@ -409,8 +409,6 @@ namespace VerbaPadService
             // conflict with.
             if (last_saved_datasync.Trim().Length == 0 && last_saved_datasync_produto.Trim().Length == 0)
                 return true;
-            else if (last_saved_datasync_produto.CompareTo(last_saved_datasync) < 0)
-                return true;
             else
             {
                 // Both parameters are added after the first queries; adding them again on the same

@@ -68,6 +68,9 @@ public partial class VerbaPad_ToSQLServer {
       con.Open();
       conLock.Open();
     } catch (Exception ex) {
+      uspCon.Close(); uspCon.Dispose();
+      con.Close(); con.Dispose();
+      conLock.Close(); conLock.Dispose();
       return string.Format("exp_{0}", ex.Message);
     }
     // ------------------------------------------
@@ -438,7 +441,8 @@ public partial class VerbaPad_ToSQLServer {
       //------------------------------------------------------------
       StringBuilder sbqry = new StringBuilder();
       sbqry.Append("Select NumRegisto, QuantNormal from MovProduto ");
-      sbqry.Append("Where Fechado='N' and AfectaCli='S+' and CliFor='C' ");
+      sbqry.Append("Where Fechado='N' and CliFor='C' ");
+      if (!UtilizaGuia) sbqry.Append("and AfectaCli='S+' ");
       sbqry.Append("and Terceiro=@Cliente ");
       // The trailing ';' in the search pattern stops N12 from matching inside "N123;". Every
       // CharIndex filter in this method depends on that delimiter.
@@ -814,9 +818,9 @@ public partial class VerbaPad_ToSQLServer {
           if (aQuadroIva[i].Incluido == 1 && aQuadroIva[i].Desconto == 0) {
             dbTemp = aQuadroIva[i].Incidencia + aQuadroIva[i].Valor;
             aQuadroIva[i].Incidencia = dbTemp / (1 + (aQuadroIva[i].Taxa / 100));
-            aQuadroIva[i].Incidencia = MainMod.Arredonda_Valores(conLock, "C", Cliente, aQuadroIva[i].Incidencia, MainMod.TipoArredondamento.Valor_Iliquido, CasaDec);
+            aQuadroIva[i].Incidencia = MainMod.Arredonda_Valores(conLock, "C", CliFecha, aQuadroIva[i].Incidencia, MainMod.TipoArredondamento.Valor_Iliquido, CasaDec);
             aQuadroIva[i].Valor = dbTemp - aQuadroIva[i].Incidencia;
-            aQuadroIva[i].Valor = MainMod.Arredonda_Valores(conLock, "C", Cliente, aQuadroIva[i].Valor, MainMod.TipoArredondamento.Valor_IVA, CasaDec);
+            aQuadroIva[i].Valor = MainMod.Arredonda_Valores(conLock, "C", CliFecha, aQuadroIva[i].Valor, MainMod.TipoArredondamento.Valor_IVA, CasaDec);
           } else {
             aQuadroIva[i].Valor = (aQuadroIva[i].Incidencia - aQuadroIva[i].Desconto) * (aQuadroIva[i].Taxa / 100);
             aQuadroIva[i].Valor = MainMod.Arredonda_Valores(conLock, "C", CliFecha, aQuadroIva[i].Valor, MainMod.TipoArredondamento.Valor_IVA, CasaDec);
@@ -872,7 +876,7 @@ public partial class VerbaPad_ToSQLServer {
         return string.Format("exp_Não pode Encerrar Documentos com Total Igual a Zero!");
       }
 
-      if (!CheckMudaIva(cmdUpd, Data, TipoMov, Numero, Cliente, Utilizador, sbNReg.ToString(), false)) {
+      if (!CheckMudaIva(cmdUpd, Data, TipoMov, Numero, CliFecha, Utilizador, sbNReg.ToString(), false)) {
         uspTransaccao.Rollback();
         uspCon.Close(); uspCon.Dispose();
         con.Close(); con.Dispose();

@@ -40,9 +40,9 @@ INSERT INTO Clientes (Codigo, Descricao, Diversos) VALUES ('C2', 'Sem Contribuin
         return db.S.FechaDocCli(Db.Servidor, db.Nome, Db.Uid, Db.Pwd, Chave, tipo, "01", cliente, cliFecha, "", "", "", "", "", "", "", "", "PT", "N", "0", "obs", lista, sujeitoPassivo);
     }
 
-    private static string Fecha2(Db db, string tipo, string lista, string sujeitoPassivo = "0")
+    private static string Fecha2(Db db, string tipo, string lista, string sujeitoPassivo = "0", string cliFecha = "")
     {
-        return db.S.FechaDocCli2(Db.Servidor, db.Nome, Db.Uid, Db.Pwd, Chave, tipo, "01", "M1", "", "", "", "", "", "", "", "", "", "PT", "N", "0", "obs", lista, sujeitoPassivo);
+        return db.S.FechaDocCli2(Db.Servidor, db.Nome, Db.Uid, Db.Pwd, Chave, tipo, "01", "M1", cliFecha, "", "", "", "", "", "", "", "", "PT", "N", "0", "obs", lista, sujeitoPassivo);
     }
 
     private static string Hoje => DateTime.Now.ToString("yyyy-MM-dd");
@@ -175,6 +175,39 @@ INSERT INTO ProdutosImpostos (Produto, Codigo, Factor1, Factor3) VALUES ('CAFE',
             db.Linhas("SELECT NumRegisto, Fechado, Tipo, Numero FROM MovProduto WHERE CliFor='C' ORDER BY NumRegisto"));
         Assert.Equal(new[] { "5|10" }, db.Linhas("SELECT DescontoPer2, DescontoPer3 FROM MovProduto WHERE NumRegisto=4"));
         Assert.Equal(0L, db.Valor("SELECT Count(*) FROM MovCaixa"));
+    }
+
+    [Fact]
+    public void The_transport_guide_copies_lines_of_any_account_effect_to_the_closing_customer()
+    {
+        Db db = ComLinhas();
+        db.Executa("UPDATE MovProduto SET AfectaCli='N' WHERE NumRegisto=3");
+        Assert.Equal("GT;1;" + Hoje, Fecha(db, "GT", "", "C1"));
+        Assert.Equal("GT;2;" + Hoje, Fecha2(db, "GT", "N2:2;N3:1;", cliFecha: "C1"));
+        Assert.Equal(new[] { "2|M1|N|CON|", "3|M1|N|CON|", "4|C1|S|GT|1", "5|C1|S|GT|1", "6|C1|S|GT|2", "7|C1|S|GT|2" },
+            db.Linhas("SELECT NumRegisto, Terceiro, Fechado, Tipo, Numero FROM MovProduto WHERE CliFor='C' ORDER BY NumRegisto"));
+    }
+
+    [Fact]
+    public void Each_tax_code_of_a_document_gives_one_row_of_the_customers_taxes()
+    {
+        Db db = new Db(Dados + @"
+UPDATE Clientes SET Impostos=';IEC;EC;' WHERE Codigo='M1'
+INSERT INTO ProdutosImpostos (Produto, Codigo, ValorUnitario) VALUES ('CAFE', 'IEC', 0.1)
+INSERT INTO ProdutosImpostos (Produto, Codigo, ValorUnitario) VALUES ('CAFE', 'EC', 0.2)");
+        Linha(db, "CAFE", "1");
+        Linha(db, "CAFE", "2");
+        Assert.Equal("FT;1;" + Hoje, Fecha(db, "FT"));
+        Assert.Equal(new[] { "EC|0.6", "IEC|0.3" }, db.Linhas("SELECT CodigoImposto, Imposto FROM ImpostosMovTerceiro ORDER BY CodigoImposto"));
+    }
+
+    [Fact]
+    public void A_rate_change_applied_to_the_lines_VAT_table_blocks_closing_to_any_customer()
+    {
+        Db db = ComLinhas("INSERT INTO TabIva_Alteracoes (CodigoIVA, DataExecucao, JaExecutado, ActualizaDocAberto_FC) VALUES ('1', '" + Hoje + "', 1, 1)");
+        Assert.StartsWith("exp_Existem alterações do IVA pendentes", Fecha(db, "FT", "N2;N3;", "C1"));
+        Assert.StartsWith("exp_Existem alterações do IVA pendentes", Fecha2(db, "FT", "N2:2;N3:1;", cliFecha: "C1"));
+        Assert.Equal(0L, db.Valor("SELECT Count(*) FROM MovCliente"));
     }
 
     [Fact]
