@@ -159,7 +159,7 @@ namespace VerbaPadService
                     cmd.Parameters.Add("@SAFT_ArcNo", SqlDbType.Text).Value = SAFT_ArcNo;
                     cmd.Parameters.Add("@SAFT_Reason", SqlDbType.VarChar, 50).Value = "";
                     cmd.Parameters.Add("@Utilizador", SqlDbType.VarChar, 2).Value = Utilizador;
-                    cmd.Parameters.Add("@DataSys", SqlDbType.DateTime).Value = DataSys;
+                    cmd.Parameters.Add("@DataSys", SqlDbType.DateTime).Value = MainMod.drDateTime(DataSys);
                     StringBuilder sbAuxiliar = new StringBuilder();
                     sbAuxiliar.AppendLine("Insert Into MovProdutoOutrosDados ");
                     sbAuxiliar.AppendLine("(Tipo, Numero, Ano, IdentificaMP, SAFT_SerialNumber, SAFT_ArcNo, SAFT_Reason, Utilizador, DataSys)");
@@ -170,7 +170,7 @@ namespace VerbaPadService
                 }
                 // Levies are recalculated from the row just stored, which is identified by the new
                 // NumRegisto.
-                CalculaImpostosMovProduto(cmd, CliFor, Terceiro, Codigo, NumReg, Tipo, "", Ano, Utilizador, MainMod.drDateTime(DataSys));
+                CalculaImpostosMovProduto(cmd, CliFor, Terceiro, Codigo, NumReg, Tipo, Numero, Ano, Utilizador, MainMod.drDateTime(DataSys));
             }
             catch (Exception)
             {
@@ -236,7 +236,7 @@ namespace VerbaPadService
             {
                 // A product levy is kept only when its code appears as text inside the third
                 // party's Impostos string.
-                if (impostos.IndexOf(dr1["Codigo"].ToString()) > 0)
+                if (impostos.IndexOf(dr1["Codigo"].ToString()) >= 0)
                 {
                     itemPI = new ProdutosImpostos();
                     itemPI.Codigo = dr1["Codigo"].ToString();

@@ -74,8 +74,8 @@ namespace VerbaPadService
             while (sqlDR1.Read())
             {
                 // A product tax is kept only when its code is found in the third party's tax list
-                // string, and only when the match position is greater than zero.
-                if (CodImpostos.IndexOf(sqlDR1["Codigo"].ToString()) > 0)
+                // string.
+                if (CodImpostos.IndexOf(sqlDR1["Codigo"].ToString()) >= 0)
                 {
                     ProdutosImpostos ti = new ProdutosImpostos();
                     ti.Codigo = sqlDR1["Codigo"].ToString();
@@ -204,7 +204,7 @@ namespace VerbaPadService
             }
             catch (Exception ex)
             {
-                return "exp_" + ret;
+                return "exp_" + ex.Message;
             }
 
             SqlCommand Myconn = new SqlCommand();
@@ -214,7 +214,16 @@ namespace VerbaPadService
                 "Select IsNull(Count(NumRegisto),0) as Contagem from MovProduto Where Fechado='N' and CliFor='C' and Terceiro=@Terceiro ";
             Myconn.Parameters.Add("@Terceiro", SqlDbType.VarChar, 10).Value = (object)cliente ?? DBNull.Value;
 
-            ret = Myconn.ExecuteScalar().ToString();
+            try
+            {
+                ret = Myconn.ExecuteScalar().ToString();
+            }
+            catch (Exception)
+            {
+                sqlConn.Close();
+                sqlConn.Dispose();
+                throw;
+            }
 
             Myconn.Dispose();
             sqlConn.Close();
@@ -345,7 +354,7 @@ namespace VerbaPadService
                 sb2.AppendLine("From v_DocAbertoMovPro ");
                 sb2.AppendLine("Where v_DocAbertoMovPro.CliFor='C' and v_DocAbertoMovPro.Terceiro=Clientes.Codigo),'') as UtilDocAberto, ");
                 sb2.AppendLine("IsNull((Select COUNT(NumRegisto) from Clientes_reservas With (NoLock) ");
-                sb2.AppendLine("where CHARINDEX(Convert(varchar (4000), Cliente) , Clientes.Codigo + ';') > 0 ");
+                sb2.AppendLine("where CHARINDEX(';' + Clientes.Codigo + ';', ';' + Convert(varchar (4000), Cliente) + ';') > 0 ");
                 sb2.AppendLine("and Data=@Data and Hora>=@HoraIni and Hora<=@HoraFim),0) as ContaReservas, ");
                 sb2.AppendLine("IsNull((Select Count(DocConf.NumRegisto) ");
                 sb2.AppendLine("from MovProduto as MovPro With (NoLock) ");
@@ -427,6 +436,8 @@ namespace VerbaPadService
             }
             catch (Exception ex)
             {
+                conn.Close();
+                conn.Dispose();
                 return "exp_" + ex.Message;
             }
 
@@ -437,10 +448,10 @@ namespace VerbaPadService
         }
 
         /// <summary>
-        /// Returns every customer with an open stock-affecting document, then adds customers that
-        /// have only a reservation from now until now + Reserva_CtrlHora minutes. Each entry is
-        /// written as Cli:..# with any reservations, ending in &lt;@&gt;. This method uses the web
-        /// server clock, not the database clock.
+        /// Returns every customer with an open stock-affecting document, then adds the reservations
+        /// from now until now + Reserva_CtrlHora minutes, listing customers that have only those.
+        /// Each entry is written as Cli:..# with any reservations, ending in &lt;@&gt;. This method
+        /// uses the web server clock, not the database clock.
         /// </summary>
         public string GetListaCliDocsAbertos(string sqlServer, string dbName, string uid, string pwd, string utilizador)
         {
@@ -534,11 +545,15 @@ namespace VerbaPadService
                         r.Descricao = sqlDR["Descricao"].ToString();
                         r.Contacto = sqlDR["Contacto"].ToString();
                         r.NumPessoas = MainMod.drint(sqlDR["NumPessoas"]);
-                        // A reservation is attached only to customers not yet in the list.
-                        // Customers with open documents get none of their reservations.
+                        // A customer not yet in the list is added with the reservation; one already
+                        // listed gets it added to its reservations.
                         if (j >= lCliDocAber.Count)
                         {
                             lCliDocAber.Add(new MainMod.CliDocAbertoReservas(ccli[n], r));
+                        }
+                        else
+                        {
+                            lCliDocAber[j].Res.Add(r);
                         }
                     }
                 }
@@ -718,12 +733,14 @@ namespace VerbaPadService
                 {
                     imp.ValorIva = 0;
                 }
-                // For a zero-priced line, the tax is dropped unless CalculaPrecoZero is set.
+                // For a zero-priced line, the tax and its VAT are dropped unless CalculaPrecoZero
+                // is set.
                 if (imp.CalculaPrecoZero == 0)
                 {
                     if (v.Preco == 0)
                     {
                         imp.ValorImposto = 0;
+                        imp.ValorIva = 0;
                     }
                 }
                 imp.ValorImposto = MainMod.Arredonda_Valores(conn, "C", v.Terceiro, imp.ValorImposto,
@@ -810,7 +827,7 @@ namespace VerbaPadService
             }
             catch (Exception ex)
             {
-                return "exp_" + reply;
+                return "exp_" + ex.Message;
             }
             conn2 = new SqlConnection(strCon);
             try
@@ -819,7 +836,8 @@ namespace VerbaPadService
             }
             catch (Exception ex)
             {
-                return "exp_" + reply;
+                conn.Close(); conn.Dispose();
+                return "exp_" + ex.Message;
             }
             conn3 = new SqlConnection(strCon);
             try
@@ -828,7 +846,9 @@ namespace VerbaPadService
             }
             catch (Exception ex)
             {
-                return "exp_" + reply;
+                conn.Close(); conn.Dispose();
+                conn2.Close(); conn2.Dispose();
+                return "exp_" + ex.Message;
             }
 
             // The pads send line breaks as the "<@rn>" marker.

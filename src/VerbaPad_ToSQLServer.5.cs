@@ -19,7 +19,7 @@ namespace VerbaPadService
             catch (Exception e)
             {
 
-                return string.Format("exp_{0}", result);
+                return string.Format("exp_{0}", e.Message);
             }
             SqlConnection connNoRead = new SqlConnection(MainMod.ConnStrManual(sqlServer, dbName, uid, pwd));
             try
@@ -28,8 +28,9 @@ namespace VerbaPadService
             }
             catch (Exception e)
             {
-
-                return string.Format("exp_{0}", result);
+                connRead.Close();
+                connRead.Dispose();
+                return string.Format("exp_{0}", e.Message);
             }
 
             string[] listaRegistos = listaNumRegisto.Split(";".ToCharArray());

@@ -51,6 +51,8 @@ namespace VerbaPadService
             }
             catch (Exception exp)
             {
+                cnGlobalStock.Close();
+                cnGlobalStock.Dispose();
                 return $"exp_{exp.Message}";
             }
 
@@ -100,6 +102,8 @@ namespace VerbaPadService
             }
             catch(Exception exp)
             {
+                cnGlobalStock.Close();
+                cnGlobalStock.Dispose();
                 return $"exp_{exp.Message}";
             }
 
@@ -143,6 +147,8 @@ namespace VerbaPadService
             }
             catch (Exception exp)
             {
+                cnGlobalStock.Close();
+                cnGlobalStock.Dispose();
                 return $"exp_{exp.Message}";
             }
 
@@ -190,6 +196,8 @@ namespace VerbaPadService
             }
             catch (Exception exp)
             {
+                cnGlobalStock.Close();
+                cnGlobalStock.Dispose();
                 return $"exp_{exp.Message}";
             }
 
@@ -316,7 +324,7 @@ namespace VerbaPadService
             sSql.AppendLine("IsNull(ImpostosMovProduto.CodigoImposto,'') as CodigoImposto, ImpostosMovProduto.ValorUnitario, ImpostosMovProduto.Factor1, ");
             sSql.AppendLine("ImpostosMovProduto.Factor2, ImpostosMovProduto.Factor3, ProdutosImpostos.Incid_Iliquido, ProdutosImpostos.Incid_Desconto, ");
             sSql.AppendLine("ProdutosImpostos.ValorResulSujeitoIVA, ProdutosImpostos.CalculaPrecoZero, ");
-            sSql.AppendLine("ImpostosMovProduto.Incidencia, ImpostosMovProduto.Imposto, ImpostosMovProduto.ValorIva, ImpostosMovProduto.TabIva as TabIvaImpostosMovPro, ");
+            sSql.AppendLine("ImpostosMovProduto.Incidencia, ImpostosMovProduto.Imposto, ImpostosMovProduto.ValorIva as ValorIvaImpostosMovPro, ImpostosMovProduto.TabIva as TabIvaImpostosMovPro, ");
             sSql.AppendLine("v_ProdutosCtrlExistencia.CtrlExistencia, MovProduto.Localizacao, MovProduto.Ref0, MovProduto.Ref1, MovProduto.RefDtValidade ");
             // With (NoLock) also reads rows that other sessions have not yet committed.
             sSql.AppendLine("From MovProduto With (NoLock) ");
@@ -413,7 +421,7 @@ namespace VerbaPadService
                     imps.Incidencia = MainMod.drdouble(rd["Incidencia"]);
                     imps.ValorImposto = MainMod.drdouble(rd["Imposto"]);
                     imps.TabIva = rd["TabIvaImpostosMovPro"].ToString();
-                    imps.ValorIva = MainMod.drdouble(rd["ValorIva"]);
+                    imps.ValorIva = MainMod.drdouble(rd["ValorIvaImpostosMovPro"]);
                     imps.ValorResulSujeitoIva = MainMod.drint(rd["ValorResulSujeitoIVA"]);
                     imps.Incid_Iliqido = MainMod.drint(rd["Incid_Iliquido"]);
                     imps.Incid_Desconto = MainMod.drint(rd["Incid_Desconto"]);

@@ -52,6 +52,7 @@ namespace VerbaPadService
                         //retorna o erro
                         connSQL.Close();
                         connSQL.Dispose();
+                        System.IO.File.Delete(Ficheiro);
                         return connSQLite;
                     }
                 }
@@ -65,6 +66,9 @@ namespace VerbaPadService
                 }
                 catch (Exception ex)
                 {
+                    cmdSQL.Dispose();
+                    connSQL.Close();
+                    connSQL.Dispose();
                     return "exp_" + ex.Message;
                 }
 
@@ -88,6 +92,7 @@ namespace VerbaPadService
                     cmdSQL.Dispose();
                     connSQL.Close();
                     connSQL.Dispose();
+                    System.IO.File.Delete(Ficheiro);
                     return "exp_" + ex.Message;
                 }
 
@@ -162,6 +167,7 @@ namespace VerbaPadService
                             connSQL.Dispose();
                             SQLiteConn.Close();
                             SQLiteConn.Dispose();
+                            System.IO.File.Delete(Ficheiro);
                             return _versao;
                         }
                     }
@@ -174,6 +180,7 @@ namespace VerbaPadService
                             connSQL.Dispose();
                             SQLiteConn.Close();
                             SQLiteConn.Dispose();
+                            System.IO.File.Delete(Ficheiro);
                             return _versao;
                         }
                     }

@@ -70,6 +70,17 @@ INSERT INTO Clientes (Codigo, Descricao, Diversos) VALUES ('C2', 'Sem Contribuin
     }
 
     [Fact]
+    public void A_zero_priced_line_drops_its_levy_and_the_levys_VAT()
+    {
+        Db db = new Db(Dados + @"
+UPDATE Clientes SET Impostos=';IEC;' WHERE Codigo='M1'
+INSERT INTO Produtos (Codigo, Descricao, PV1, IvaTabVenda) VALUES ('GRATIS', 'Oferta', 0, '2')
+INSERT INTO ProdutosImpostos (Produto, Codigo, ValorUnitario, ValorResulSujeitoIVA) VALUES ('GRATIS', 'IEC', 0.1, 1)");
+        string nr = Linha(db, "GRATIS", "1");
+        Assert.Equal("li:" + nr + ":0;totdoc:0;", db.S.SimulaDocAlteraQuant(Db.Servidor, db.Nome, Db.Uid, Db.Pwd, "N" + nr + ":1;"));
+    }
+
+    [Fact]
     public void GetValDoc_values_the_listed_or_all_open_lines_at_their_quantities()
     {
         Db db = ComLinhas();
@@ -81,7 +92,7 @@ INSERT INTO Clientes (Codigo, Descricao, Diversos) VALUES ('C2', 'Sem Contribuin
     public void CalculaLinha_Totais_gives_a_lines_values_and_extra_taxes_at_a_simulated_quantity()
     {
         Db db = new Db(Dados + @"
-UPDATE Clientes SET Impostos=';IEC;IS;EC;' WHERE Codigo='M1'
+UPDATE Clientes SET Impostos='IEC;IS;EC;' WHERE Codigo='M1'
 INSERT INTO ProdutosImpostos (Produto, Codigo, ValorUnitario, ValorResulSujeitoIVA) VALUES ('CAFE', 'IEC', 0.1, 1)
 INSERT INTO ProdutosImpostos (Produto, Codigo, Incid_Iliquido, Factor1, Factor2) VALUES ('CAFE', 'IS', 1, 10, 50)
 INSERT INTO ProdutosImpostos (Produto, Codigo, Factor1, Factor3) VALUES ('CAFE', 'EC', 2, 3)");

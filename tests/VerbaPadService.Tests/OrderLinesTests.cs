@@ -10,7 +10,7 @@ public class OrderLinesTests
     /// value (without VAT) and factors times quantity with a zero factor read as 1.
     /// </summary>
     private const string Taxas = Db.Base + @"
-UPDATE Clientes SET Impostos=';IEC;IS;EC;' WHERE Codigo='M1'
+UPDATE Clientes SET Impostos='IEC;IS;EC;' WHERE Codigo='M1'
 INSERT INTO ProdutosImpostos (Produto, Codigo, ValorUnitario, ValorResulSujeitoIVA) VALUES ('CAFE', 'IEC', 0.1, 1)
 INSERT INTO ProdutosImpostos (Produto, Codigo, Incid_Iliquido, Factor1, Factor2, MotivoIseIva) VALUES ('CAFE', 'IS', 1, 10, 50, 'M01')
 INSERT INTO ProdutosImpostos (Produto, Codigo, Factor1, Factor3) VALUES ('CAFE', 'EC', 2, 3)

@@ -28,13 +28,13 @@ public class UsersAndTablesTests
     }
 
     [Fact]
-    public void GetListaCliDocsAbertos_lists_open_customers_then_reservations_in_the_users_window()
+    public void GetListaCliDocsAbertos_lists_open_customers_and_reserved_ones_with_the_reservations_in_the_users_window()
     {
         DateTime agora = DateTime.Now.AddMinutes(2);
         string reserva = "INSERT INTO Clientes_Reservas (Cliente, Data, Hora, Descricao, Contacto, NumPessoas) VALUES ('{0}', '{1:yyyy-MM-dd}', '{1:HH:mm}', 'Jantar', '912', 4)\n";
         Db db = new Db(Db.Base + string.Format(LinhaAberta, "M1", "a")
             + string.Format(reserva, "M1;M2;", agora) + string.Format(reserva, "C1", agora.AddMinutes(120)));
-        string esperado = string.Format("Cli:M1#<@>Cli:M2#Dat:{0:yyyy-MM-dd}#Hor:{0:HH:mm}#Des:Jantar#Con:912#Num:4#<@>", agora);
+        string esperado = string.Format("Cli:M1#Dat:{0:yyyy-MM-dd}#Hor:{0:HH:mm}#Des:Jantar#Con:912#Num:4#<@>Cli:M2#Dat:{0:yyyy-MM-dd}#Hor:{0:HH:mm}#Des:Jantar#Con:912#Num:4#<@>", agora);
         Assert.Equal(esperado, db.S.GetListaCliDocsAbertos(Db.Servidor, db.Nome, Db.Uid, Db.Pwd, "01"));
     }
 
@@ -44,8 +44,9 @@ public class UsersAndTablesTests
         DateTime agora = DateTime.Now.AddMinutes(2);
         Db db = new Db(Db.Base + string.Format(LinhaAberta, "M1", "a")
             + "INSERT INTO MovProduto (Codigo, Fechado, CliFor, Terceiro, Numero, IdentificaRelacionado) VALUES ('CAFE', 'S', 'C', 'M1', '7', 'a')\n"
-            + string.Format("INSERT INTO Clientes_Reservas (Cliente, Data, Hora) VALUES ('M2', '{0:yyyy-MM-dd}', '{0:HH:mm}')", agora));
-        Assert.Equal("M2;Mesa 2;MLR;<@>M1;Mesa 1;MOC;<@>", db.S.GetListaEstadoCli(Db.Servidor, db.Nome, Db.Uid, Db.Pwd, "01"));
+            + string.Format("INSERT INTO Clientes_Reservas (Cliente, Data, Hora) VALUES ('M2', '{0:yyyy-MM-dd}', '{0:HH:mm}')\n", agora)
+            + string.Format("INSERT INTO Clientes_Reservas (Cliente, Data, Hora) VALUES ('X1;M1;', '{0:yyyy-MM-dd}', '{0:HH:mm}')", agora));
+        Assert.Equal("M2;Mesa 2;MLR;<@>M1;Mesa 1;MORC;<@>", db.S.GetListaEstadoCli(Db.Servidor, db.Nome, Db.Uid, Db.Pwd, "01"));
     }
 
     [Fact]
