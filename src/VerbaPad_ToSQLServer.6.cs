@@ -625,7 +625,8 @@ namespace VerbaPadService
                     v_Tot.Add(new MainMod.TotaisIva());
 
                 //Verifica se existem linhas nos movimentos entretanto alteradas no IVA e não realiza o documento
-                if (!CheckMudaIva(cmd5, DataDoc, TipoMov, Numero, CliFecha, Utilizador, ListaNumRegFechar, false))
+                // The lines are given as the records just closed, also when no list was sent.
+                if (!CheckMudaIva(cmd5, DataDoc, TipoMov, Numero, CliFecha, Utilizador, string.Concat(listaRegistos.ConvertAll(n => "N" + n + ";")), false))
                 {
                     trans.Rollback();
                     cmd5.Dispose();

@@ -216,7 +216,7 @@ INSERT INTO ProdutosImpostos (Produto, Codigo, ValorUnitario) VALUES ('CAFE', 'E
     public void A_rate_change_applied_to_the_lines_VAT_table_blocks_closing_to_any_customer()
     {
         Db db = ComLinhas("INSERT INTO TabIva_Alteracoes (CodigoIVA, DataExecucao, JaExecutado, ActualizaDocAberto_FC) VALUES ('1', '" + Hoje + "', 1, 1)");
-        Assert.StartsWith("exp_Existem alterações do IVA pendentes", Fecha(db, "FT", "N2;N3;", "C1"));
+        Assert.StartsWith("exp_Existem alterações do IVA pendentes", Fecha(db, "FT", "", "C1"));
         Assert.StartsWith("exp_Existem alterações do IVA pendentes", Fecha2(db, "FT", "N2:2;N3:1;", cliFecha: "C1"));
         Assert.Equal(0L, db.Valor("SELECT Count(*) FROM MovCliente"));
     }
