@@ -170,7 +170,7 @@ public partial class VerbaPad_ToSQLServer {
         return string.Format("exp_Data inválida {0}", sDataTmp);
       }
       int diversos = 0;
-      int tmpFI = 0;
+      int FormulaIva = 0;
       string sCambDef = "N";
       string Versao = "";
       int PermiteDocZero = 0;
@@ -278,7 +278,7 @@ public partial class VerbaPad_ToSQLServer {
       rd = cmdTmp.ExecuteReader();
       if (rd.Read()) {
         diversos = MainMod.drint(rd["Diversos"]);
-        tmpFI = MainMod.drint(rd["FormulaIva"]);
+        FormulaIva = MainMod.drint(rd["FormulaIva"]);
         CondPag = MainMod.drint(rd["CondPag"]);
         CliTipoRec = rd["TipoRetencao"].ToString();
         CliMotivoRec = rd["MotivoRetencao"].ToString();
@@ -809,7 +809,7 @@ public partial class VerbaPad_ToSQLServer {
       // --------------------------------------
       // Formula 1
       // --------------------------------------
-      if (tmpFI == 1) {
+      if (FormulaIva == 1) {
         double dbTemp;
         TotLinhasIliq = 0;
         TotLinhasDesc = 0;

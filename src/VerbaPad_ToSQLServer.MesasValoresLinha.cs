@@ -204,7 +204,6 @@ namespace VerbaPadService
             return res;
         }
 
-        // class NrQuant
         private class NrQuant
         {
             public int numRegisto = 0;

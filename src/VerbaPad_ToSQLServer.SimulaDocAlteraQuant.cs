@@ -278,13 +278,14 @@ namespace VerbaPadService
         /// Returns true when nothing in the scheduled VAT changes blocks closing the listed lines,
         /// and false when a pending or applied change affects them.
         /// </summary>
-        private bool CheckMudaIva(SqlCommand cmd, string DataEncerraDoc, string Tipo, string Numero, string Cliente, string Utilizador, string ListaNumRegFechar, bool v2)
+        private bool CheckMudaIva(SqlCommand cmd, string DataEncerraDoc, string Tipo, string Numero, string Cliente, string Utilizador, string ListaNumRegFechar, bool ListaComQuant)
         {
             bool result = false;
             var ListaNumRegs = new StringBuilder();
-            // In v2 mode the list holds "N<reg>:<quant>" pairs; lines with quantity 0 are left out
-            // and the rest are rewritten as "N<reg>;" for the CharIndex matching in SQL.
-            if (v2 == false)
+            // When ListaComQuant is set, the list holds "N<reg>:<quant>" pairs; lines with quantity
+            // 0 are left out and the rest are rewritten as "N<reg>;" for the CharIndex matching in
+            // SQL.
+            if (ListaComQuant == false)
                 ListaNumRegs.Append(ListaNumRegFechar);
             else
             {

@@ -25,17 +25,17 @@ namespace VerbaPadService
             ValImpostosSujIva = 0;
             ValIva = 0;
             ValImpostosSemIva = 0;
-            SqlCommand Myconn = new SqlCommand {Connection = conn};
-            Myconn.Parameters.Add("@Codigo", SqlDbType.VarChar, 10).Value = Terceiro;
+            SqlCommand cmd = new SqlCommand {Connection = conn};
+            cmd.Parameters.Add("@Codigo", SqlDbType.VarChar, 10).Value = Terceiro;
             // "C" reads the tax settings from the customers table; any other value reads them from
             // the suppliers table.
             if (CliFor.Equals("C"))
             {
-                Myconn.CommandText = "Select Impostos, ArreIvaLin, DecIvaLin from Clientes Where Codigo=@Codigo";
+                cmd.CommandText = "Select Impostos, ArreIvaLin, DecIvaLin from Clientes Where Codigo=@Codigo";
             }
             else
             {
-                Myconn.CommandText = "Select Impostos, ArreIvaLin, DecIvaLin from Fornece Where Codigo=@Codigo";
+                cmd.CommandText = "Select Impostos, ArreIvaLin, DecIvaLin from Fornece Where Codigo=@Codigo";
             }
 
             string CodImpostos = "";
@@ -43,7 +43,7 @@ namespace VerbaPadService
             int DecIvaLin = 0;
             try
             {
-                SqlDataReader sqlDR = Myconn.ExecuteReader();
+                SqlDataReader sqlDR = cmd.ExecuteReader();
                 if (sqlDR.Read())
                 {
                     CodImpostos = sqlDR["Impostos"].ToString();
@@ -64,13 +64,13 @@ namespace VerbaPadService
                 return;
             }
 
-            Myconn.Parameters.Clear();
-            Myconn.Parameters.Add("@Codigo", SqlDbType.VarChar, 15).Value = Produto;
+            cmd.Parameters.Clear();
+            cmd.Parameters.Add("@Codigo", SqlDbType.VarChar, 15).Value = Produto;
 
             List<ProdutosImpostos> lImp = new List<ProdutosImpostos>();
 
-            Myconn.CommandText = "Select * from ProdutosImpostos Where Produto=@Codigo";
-            SqlDataReader sqlDR1 = Myconn.ExecuteReader();
+            cmd.CommandText = "Select * from ProdutosImpostos Where Produto=@Codigo";
+            SqlDataReader sqlDR1 = cmd.ExecuteReader();
             while (sqlDR1.Read())
             {
                 // A product tax is kept only when its code is found in the third party's tax list
@@ -207,16 +207,16 @@ namespace VerbaPadService
                 return "exp_" + ex.Message;
             }
 
-            SqlCommand Myconn = new SqlCommand();
-            Myconn.Connection = sqlConn;
+            SqlCommand cmd = new SqlCommand();
+            cmd.Connection = sqlConn;
 
-            Myconn.CommandText =
+            cmd.CommandText =
                 "Select IsNull(Count(NumRegisto),0) as Contagem from MovProduto Where Fechado='N' and CliFor='C' and Terceiro=@Terceiro ";
-            Myconn.Parameters.Add("@Terceiro", SqlDbType.VarChar, 10).Value = (object)cliente ?? DBNull.Value;
+            cmd.Parameters.Add("@Terceiro", SqlDbType.VarChar, 10).Value = (object)cliente ?? DBNull.Value;
 
             try
             {
-                ret = Myconn.ExecuteScalar().ToString();
+                ret = cmd.ExecuteScalar().ToString();
             }
             catch (Exception)
             {
@@ -225,7 +225,7 @@ namespace VerbaPadService
                 throw;
             }
 
-            Myconn.Dispose();
+            cmd.Dispose();
             sqlConn.Close();
             sqlConn.Dispose();
 
@@ -246,12 +246,12 @@ namespace VerbaPadService
             {
                 sqlConn.Open();
 
-                SqlCommand Myconn = new SqlCommand();
-                Myconn.Connection = sqlConn;
+                SqlCommand cmd = new SqlCommand();
+                cmd.Connection = sqlConn;
 
-                Myconn.CommandText = "Select Password from Utilizador Where Login=@login ";
-                Myconn.Parameters.Add("@login", SqlDbType.VarChar, 128).Value = uidvalid;
-                SqlDataReader sqlDR = Myconn.ExecuteReader();
+                cmd.CommandText = "Select Password from Utilizador Where Login=@login ";
+                cmd.Parameters.Add("@login", SqlDbType.VarChar, 128).Value = uidvalid;
+                SqlDataReader sqlDR = cmd.ExecuteReader();
                 bool passok = false;
                 bool existe = false;
                 if (sqlDR.Read())
@@ -321,15 +321,15 @@ namespace VerbaPadService
                 DateTime dSys = DateTime.Now;
 
                 StringBuilder sb = new StringBuilder();
-                SqlCommand Myconn = new SqlCommand();
-                Myconn.Connection = conn;
+                SqlCommand cmd = new SqlCommand();
+                cmd.Connection = conn;
                 sb.AppendLine("Select UtilConfGeral.Reserva_CtrlHora, UtilConfGeral.ClientesDiv, getDate() as DataSys ");
                 sb.AppendLine("from UtilConfGeral ");
                 sb.AppendLine("Where UtilConfGeral.Utilizador=@Utilizador");
 
-                Myconn.CommandText = sb.ToString();
-                Myconn.Parameters.Add("@Utilizador", SqlDbType.VarChar, 2).Value = utilizador;
-                SqlDataReader sqlDR = Myconn.ExecuteReader();
+                cmd.CommandText = sb.ToString();
+                cmd.Parameters.Add("@Utilizador", SqlDbType.VarChar, 2).Value = utilizador;
+                SqlDataReader sqlDR = cmd.ExecuteReader();
 
                 if (sqlDR.Read())
                 {
@@ -372,14 +372,14 @@ namespace VerbaPadService
                 sb2.AppendLine("and CharIndex(Clientes.Codigo + '£', @ListaCliDiv) > 0 ");
                 sb2.AppendLine("Order by CharIndex(Clientes.Codigo + '£', @ListaCliDiv) "); 
                 
-                Myconn.CommandText = sb2.ToString();
-                Myconn.Parameters.Clear();
-                Myconn.Parameters.Add("@Utilizador", SqlDbType.VarChar, 2).Value = utilizador;
-                Myconn.Parameters.Add("@Data", SqlDbType.VarChar, 10).Value = datetimesqlstr;
-                Myconn.Parameters.Add("@HoraIni", SqlDbType.VarChar, 5).Value = hora1;
-                Myconn.Parameters.Add("@HoraFim", SqlDbType.VarChar, 5).Value = hora2;
-                Myconn.Parameters.Add("@ListaCliDiv", SqlDbType.VarChar, 8000).Value = ClientesDiv;
-                sqlDR = Myconn.ExecuteReader();
+                cmd.CommandText = sb2.ToString();
+                cmd.Parameters.Clear();
+                cmd.Parameters.Add("@Utilizador", SqlDbType.VarChar, 2).Value = utilizador;
+                cmd.Parameters.Add("@Data", SqlDbType.VarChar, 10).Value = datetimesqlstr;
+                cmd.Parameters.Add("@HoraIni", SqlDbType.VarChar, 5).Value = hora1;
+                cmd.Parameters.Add("@HoraFim", SqlDbType.VarChar, 5).Value = hora2;
+                cmd.Parameters.Add("@ListaCliDiv", SqlDbType.VarChar, 8000).Value = ClientesDiv;
+                sqlDR = cmd.ExecuteReader();
 
                 string desccli = "";
                 string estadocli = "";
@@ -471,14 +471,14 @@ namespace VerbaPadService
                 return "exp_" + ex.Message;
             }
 
-            SqlCommand Myconn = new SqlCommand();
-            Myconn.Connection = conn;
+            SqlCommand cmd = new SqlCommand();
+            cmd.Connection = conn;
 
-            Myconn.CommandText = "Select distinct Terceiro from MovProduto With (NoLock) Where Fechado='N' and CliFor='C' and AfectaStk='S+' ";
+            cmd.CommandText = "Select distinct Terceiro from MovProduto With (NoLock) Where Fechado='N' and CliFor='C' and AfectaStk='S+' ";
 
             List<MainMod.CliDocAbertoReservas> lCliDocAber = new List<MainMod.CliDocAbertoReservas>();
 
-            SqlDataReader sqlDR = Myconn.ExecuteReader();
+            SqlDataReader sqlDR = cmd.ExecuteReader();
             while (sqlDR.Read())
             {
                 lCliDocAber.Add(new MainMod.CliDocAbertoReservas(sqlDR["Terceiro"].ToString()));
@@ -488,10 +488,10 @@ namespace VerbaPadService
 
             //reservas
             int Reserva_CtrlHora = 0;
-            Myconn.Parameters.Clear();
-            Myconn.CommandText = "Select Reserva_CtrlHora from UtilConfGeral Where Utilizador=@Utilizador";
-            Myconn.Parameters.Add("@Utilizador", SqlDbType.VarChar, 2).Value = utilizador;
-            sqlDR = Myconn.ExecuteReader();
+            cmd.Parameters.Clear();
+            cmd.CommandText = "Select Reserva_CtrlHora from UtilConfGeral Where Utilizador=@Utilizador";
+            cmd.Parameters.Add("@Utilizador", SqlDbType.VarChar, 2).Value = utilizador;
+            sqlDR = cmd.ExecuteReader();
             if (sqlDR.Read())
             {                
                 Reserva_CtrlHora = MainMod.drint(sqlDR["Reserva_CtrlHora"]); 
@@ -502,9 +502,9 @@ namespace VerbaPadService
             TimeSpan m = new TimeSpan(0, Reserva_CtrlHora, 0);
             string Horazinha = DateTime.Now.Add(m).ToString("HH:mm");
 
-            Myconn.Parameters.Clear();
-            Myconn.Parameters.Add("@Data", SqlDbType.VarChar, 10).Value = DateTime.Now.ToString("yyyy-MM-dd");
-            Myconn.Parameters.Add("@Hora", SqlDbType.VarChar, 5).Value = DateTime.Now.ToString("HH:mm");
+            cmd.Parameters.Clear();
+            cmd.Parameters.Add("@Data", SqlDbType.VarChar, 10).Value = DateTime.Now.ToString("yyyy-MM-dd");
+            cmd.Parameters.Add("@Hora", SqlDbType.VarChar, 5).Value = DateTime.Now.ToString("HH:mm");
             
             StringBuilder sb2 = new StringBuilder();
             sb2.Append("Select Cliente, Data, Hora, Descricao, Contacto, NumPessoas ");
@@ -512,8 +512,8 @@ namespace VerbaPadService
             sb2.Append("Where Data=@Data ");
             sb2.Append("and Hora >=@Hora ");
 
-            Myconn.CommandText = sb2.ToString();
-            sqlDR = Myconn.ExecuteReader();
+            cmd.CommandText = sb2.ToString();
+            sqlDR = cmd.ExecuteReader();
 
             while (sqlDR.Read())
             {
@@ -561,7 +561,7 @@ namespace VerbaPadService
             sqlDR.Close();
             sqlDR.Dispose();
 
-            Myconn.Dispose();
+            cmd.Dispose();
 
             conn.Close();
             conn.Dispose();
@@ -763,11 +763,11 @@ namespace VerbaPadService
 
             //Parametros
             int Rest_NaoAltAposTalao = 0;
-            SqlCommand Myconn = new SqlCommand();
-            Myconn.Connection = conn;
-            Myconn.CommandText = "Select Rest_NaoAltAposTalao from UtilConfGeral Where Utilizador=@Utilizador";
-            Myconn.Parameters.Add("@Utilizador", SqlDbType.VarChar, 2).Value = utilizador;
-            SqlDataReader sqlDR = Myconn.ExecuteReader();
+            SqlCommand cmd = new SqlCommand();
+            cmd.Connection = conn;
+            cmd.CommandText = "Select Rest_NaoAltAposTalao from UtilConfGeral Where Utilizador=@Utilizador";
+            cmd.Parameters.Add("@Utilizador", SqlDbType.VarChar, 2).Value = utilizador;
+            SqlDataReader sqlDR = cmd.ExecuteReader();
             if (sqlDR.Read())
             {
                 Rest_NaoAltAposTalao = MainMod.drint(sqlDR["Rest_NaoAltAposTalao"]);
@@ -790,13 +790,13 @@ namespace VerbaPadService
                     sbw.AppendLine(" and MovPro.NumRegisto=@NumRegisto");
                 }
 
-                Myconn.Parameters.Clear();
-                Myconn.Parameters.Add("@Terceiro", SqlDbType.VarChar, 10).Value = terceiro;
+                cmd.Parameters.Clear();
+                cmd.Parameters.Add("@Terceiro", SqlDbType.VarChar, 10).Value = terceiro;
                 // The parameter is always added; the query only refers to it when numregisto is
                 // non-zero.
-                Myconn.Parameters.Add("@NumRegisto", SqlDbType.Int).Value = numregisto;
-                Myconn.CommandText = sbw.ToString();
-                int contamesas = MainMod.drint(Myconn.ExecuteScalar());
+                cmd.Parameters.Add("@NumRegisto", SqlDbType.Int).Value = numregisto;
+                cmd.CommandText = sbw.ToString();
+                int contamesas = MainMod.drint(cmd.ExecuteScalar());
                 if (contamesas > 0)
                 {
                     valid = false;
@@ -854,17 +854,17 @@ namespace VerbaPadService
             // The pads send line breaks as the "<@rn>" marker.
             Obs = Obs.Replace("<@rn>", "\r\n");
 
-            SqlCommand Myconn = new SqlCommand();
-            Myconn.Connection = conn;
+            SqlCommand cmd = new SqlCommand();
+            cmd.Connection = conn;
 
             //Parameters
             int CasaDec = 0;
             int CasaDecPreco = 0;
             string CambioDef = "";
-            Myconn.CommandText = "Select CasaDec, CasaDecPreco, CambioDef from ParamGeral";
+            cmd.CommandText = "Select CasaDec, CasaDecPreco, CambioDef from ParamGeral";
             try
             {
-                SqlDataReader sqlDataReader = Myconn.ExecuteReader();
+                SqlDataReader sqlDataReader = cmd.ExecuteReader();
                 if (sqlDataReader.Read())
                 {
                     CasaDec = MainMod.drint(sqlDataReader["CasaDec"]);
@@ -876,7 +876,7 @@ namespace VerbaPadService
             }
             catch (Exception ex)
             {
-                Myconn.Dispose();
+                cmd.Dispose();
                 conn.Close();
                 conn.Dispose();
                 conn2.Close();
@@ -896,7 +896,7 @@ namespace VerbaPadService
 
             if (vlin.Count > 0 && !CheckPodeAlterarTalao(conn, Utilizador, vlin[0].Terceiro, numRegisto))
             {
-                Myconn.Dispose();
+                cmd.Dispose();
                 conn.Close();
                 conn.Dispose();
                 conn2.Close();
@@ -940,14 +940,14 @@ namespace VerbaPadService
                 {
                     if (vlin1.CtrlExistencia == 1)
                     {
-                        double xts = MainMod.GetSaldoProduto(conn2, vlin1.Codigo, vlin1.Localizacao,
+                        double saldo = MainMod.GetSaldoProduto(conn2, vlin1.Codigo, vlin1.Localizacao,
                             vlin1.Ref0, vlin1.Ref1, vlin1.RefDtValidade);
                         // The original quantity is added back to the stock balance, because it was
                         // already taken out when the line was first written. Only the difference
                         // counts. For example, stock 0 with the line going from 2 to 3 gives 0 + 2
                         // − 3 < 0, which is refused.
-                        xts = xts + quant1; //Quantidade original
-                        if ((xts - vlin1.QuantNormal) < 0)
+                        saldo = saldo + quant1; //Quantidade original
+                        if ((saldo - vlin1.QuantNormal) < 0)
                         {
                             conn.Close();
                             conn.Dispose();
@@ -988,7 +988,7 @@ namespace VerbaPadService
             }
             else
             {
-                Myconn.Dispose();
+                cmd.Dispose();
                 conn.Close();
                 conn.Dispose();
                 conn2.Close();

@@ -16,7 +16,7 @@ namespace VerbaPadService
         /// </summary>
         public string GetTabelas(string sqlServer, string dbName, string uid, string pwd, string ListaTabelas, string Pars, string ftSize)
         {
-            string _versao = "";
+            string erroCopia = "";
             int _ftSize = 1;
             try
             {
@@ -151,49 +151,49 @@ namespace VerbaPadService
                 string[] Listas = ListaTabelas.Split(";".ToCharArray());
                 for (int i = 0; i < Listas.Length; i++)
                 {
-                    string Lista2 = Listas[i].Trim().ToLower();
-                    if (Lista2 == "")
+                    string tabela = Listas[i].Trim().ToLower();
+                    if (tabela == "")
                     {
                         continue;
                     }
-                    if (Lista2 == "movproduto")
+                    if (tabela == "movproduto")
                     {
-                        _versao = CopiaMovProduto(connSQL, SQLiteConn, cliente, fechado, tipo, numero, data);
+                        erroCopia = CopiaMovProduto(connSQL, SQLiteConn, cliente, fechado, tipo, numero, data);
                         // A non-empty result from a copy is an "exp_" error. The remaining tables
                         // are not copied, and that text is returned instead of the file.
-                        if (_versao.Trim() != "")
+                        if (erroCopia.Trim() != "")
                         {
                             connSQL.Close();
                             connSQL.Dispose();
                             SQLiteConn.Close();
                             SQLiteConn.Dispose();
                             System.IO.File.Delete(Ficheiro);
-                            return _versao;
+                            return erroCopia;
                         }
                     }
-                    else if (Lista2 == "movcliente")
+                    else if (tabela == "movcliente")
                     {
-                        _versao = CopiaMovCliente(connSQL, SQLiteConn, cliente, tipo, numero, data);
-                        if (_versao.Trim() != "")
+                        erroCopia = CopiaMovCliente(connSQL, SQLiteConn, cliente, tipo, numero, data);
+                        if (erroCopia.Trim() != "")
                         {
                             connSQL.Close();
                             connSQL.Dispose();
                             SQLiteConn.Close();
                             SQLiteConn.Dispose();
                             System.IO.File.Delete(Ficheiro);
-                            return _versao;
+                            return erroCopia;
                         }
                     }
-                    else if (Lista2 == "v_tabpostal")
+                    else if (tabela == "v_tabpostal")
                     {
-                        _versao = CopiaTabelaCodDesc(ref connSQL, ref SQLiteConn, "v_tabpostal", false, tabcodigo, tabdescricao, _ftSize);
+                        erroCopia = CopiaTabelaCodDesc(ref connSQL, ref SQLiteConn, "v_tabpostal", false, tabcodigo, tabdescricao, _ftSize);
                     }
-                    else if (Lista2 == "printers")
+                    else if (tabela == "printers")
                     {
                         // This passes the last four characters of dbName. For example,
                         // "EMPRESA0001" gives "0001". A dbName shorter than four characters makes
                         // Substring throw.
-                        _versao = CopiaPrinters(ref connSQL, ref SQLiteConn, dbName.Substring(dbName.Length - 4));
+                        erroCopia = CopiaPrinters(ref connSQL, ref SQLiteConn, dbName.Substring(dbName.Length - 4));
                     }
                 }
 

@@ -19,7 +19,7 @@ namespace VerbaPadService
             string cpa = MainMod.GetServerBasePath();
             // The timestamp has one-second resolution, e.g. 2024_03_05_14_07_09. Two calls for the
             // same db and uid within the same second map to the same file name.
-            string strDbFile = string.Format(@"{0}\{1}_{2}_{3}.db3", cpa, db, uid, DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss")); ;
+            string strDbFile = string.Format(@"{0}\{1}_{2}_{3}.db3", cpa, db, uid, DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss"));
             string strConn;
             
             // A name clash is not retried here. The method waits one second so a resend from the
