@@ -5,7 +5,7 @@ using System.Text;
 using Xunit;
 
 /// <summary>
-/// Document values and closing a customer's document (issue 5).
+/// Document values and closing a customer's document.
 /// </summary>
 public class DocumentTests
 {

@@ -1,7 +1,7 @@
 using Xunit;
 
 /// <summary>
-/// Order lines: add, change, delete, send to the kitchen (issue 4).
+/// Order lines: add, change, delete, send to the kitchen.
 /// </summary>
 public class OrderLinesTests
 {

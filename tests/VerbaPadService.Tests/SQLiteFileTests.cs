@@ -10,7 +10,7 @@ using VerbaPadService;
 using Xunit;
 
 /// <summary>
-/// SQLite files for the tablets (issue 6).
+/// SQLite files for the tablets.
 /// </summary>
 public class SQLiteFileTests
 {

@@ -6,7 +6,7 @@ using VerbaPadService;
 using Xunit;
 
 /// <summary>
-/// The service as a tablet calls it: the host's ServiceHost and a SOAP client (issue 8).
+/// The service as a tablet calls it: the host's ServiceHost and a SOAP client.
 /// </summary>
 public class ServiceTests
 {

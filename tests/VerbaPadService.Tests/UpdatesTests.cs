@@ -5,7 +5,7 @@ using System.Reflection;
 using Xunit;
 
 /// <summary>
-/// Updates through the proxy and the update service stand-in (issue 7).
+/// Updates through the proxy and the update service stand-in.
 /// </summary>
 public class UpdatesTests
 {

@@ -2,7 +2,7 @@ using System;
 using Xunit;
 
 /// <summary>
-/// Login, tables and their state, lookups (issue 3), through VerbaPad_ToSQLServer and the
+/// Login, tables and their state, lookups, through VerbaPad_ToSQLServer and the
 /// SQL Server stand-in.
 /// </summary>
 public class UsersAndTablesTests
